@@ -70,7 +70,7 @@ namespace IxneTo
 
                             // A frame the RPS parser rejects ends processing of the buffer here,
                             // before any list or UI update.
-                            if (!EnOcean_rps.EnOceanAppRPSProcess(EnOcean_driver.getRawData(), EnOcean_driver.getRawOptionalData(),  out rssi, out sourceId, out button, out str, out state, out secondAction))
+                            if (!EnOcean_rps.EnOceanAppRPSProcess(EnOcean_driver.getRawData(), EnOcean_driver.getRawOptionalData(),  ref rssi, ref sourceId, ref button, ref str, ref state, ref secondAction))
                             {
                                 return;
                             }
@@ -114,7 +114,7 @@ namespace IxneTo
 
                         case EnOceanPacketType.ENOCEAN_PACKET_TYPE_REMOTE_MAN_COMMAND: /* ENOCEAN_PACKET_TYPE_REMOTE_MAN_COMMAND */
                             EnOceanFunctionNumber funcNumber = EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_UNKNOWN;
-                            EnOcean_rmcc.EnOceanAppRmccProcess(EnOcean_driver.getRawData(), EnOcean_driver.getRawOptionalData(), out rssi, out sourceId, out funcNumber);
+                            EnOcean_rmcc.EnOceanAppRmccProcess(EnOcean_driver.getRawData(), EnOcean_driver.getRawOptionalData(), ref rssi, ref sourceId, ref funcNumber);
                             // From here on, payload offsets count from byte 4 of the raw data,
                             // which is after the header that the RMCC parser consumes.
                             byte[] data = Util.ShiftElements(EnOcean_driver.getRawData(), 4);
@@ -364,10 +364,10 @@ namespace IxneTo
                                             // the save, so the save waits on it. A response
                                             // without a "response" key leaves the serial number
                                             // unset.
-                                            var serialResponse = WebUtil.getWebJson("api/GetSerialFromID.php?EnOceanID=" + discoveredItem.id);
-                                            if ((serialResponse.ContainsKey("response") == true))
+                                            var serialResponse = WebUtil.getWebJson("api/GetSerialFromID.php?EnOceanID=" + discoveredItem.id) as Newtonsoft.Json.Linq.JObject;
+                                            if ((serialResponse?.ContainsKey("response") == true))
                                             {
-                                                discoveredItem.serialNumber = serialResponse.response;
+                                                discoveredItem.serialNumber = (uint)serialResponse["response"];
                                             }                                                
                                             IxneToMasterInstance.SaveIxneToToFile();
                                         }

@@ -1,0 +1,83 @@
+using System;
+using System.IO.Ports;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace IxneTo
+{
+    /// <summary>
+    /// The serial line of the USB dongle: ESP3 runs at 57600 baud, 8 data bits, no parity, one
+    /// stop bit. A background loop reads the port and hands the bytes to EnOcean_app.rcvProcess
+    /// on the UI thread, since the controls it fills belong to that thread.
+    /// </summary>
+    static class Serial_driver
+    {
+        /// <summary>
+        /// Source id put in the frames sent. Zero asks the dongle to send with its own chip id.
+        /// </summary>
+        public static string s_current_id = "00000000";
+
+        static SerialPort port;
+
+        /// <summary>
+        /// Opens the port and starts reading it; throws when the port can't be opened.
+        /// </summary>
+        public static void Open(string portName, Control owner)
+        {
+            Close();
+            port = new SerialPort(portName, 57600, Parity.None, 8, StopBits.One);
+            port.ReadTimeout = 200;
+            port.Open();
+            SerialPort reading = port;
+            Thread thread = new Thread(() => ReadLoop(reading, owner));
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        public static void Close()
+        {
+            if (port != null)
+            {
+                port.Close();
+                port = null;
+            }
+        }
+
+        /// <summary>
+        /// Runs until the port is closed.
+        /// </summary>
+        static void ReadLoop(SerialPort reading, Control owner)
+        {
+            byte[] buffer = new byte[256];
+            while (reading.IsOpen)
+            {
+                int count;
+                try
+                {
+                    count = reading.Read(buffer, 0, buffer.Length);
+                }
+                catch (TimeoutException)
+                {
+                    continue;
+                }
+                catch (Exception)
+                {
+                    break;
+                }
+                byte[] received = new byte[count];
+                Array.Copy(buffer, received, count);
+                owner.BeginInvoke(new Action(() => EnOcean_app.rcvProcess(received)));
+            }
+        }
+
+        public static void Write(byte[] data, int length)
+        {
+            if (port == null || !port.IsOpen)
+            {
+                Util.LogMessage("Port série fermé: rien n'est envoyé");
+                return;
+            }
+            port.Write(data, 0, length);
+        }
+    }
+}
