@@ -31,11 +31,7 @@ namespace IxneTo
         /// Set when a device is selected, so that its status answer also reads the tab in view.
         /// </summary>
         public bool readAfterId = false;
-        /// <summary>
-        /// True when the port is an EnOcean dongle, false when it is a device on a serial cable,
-        /// which takes text commands.
-        /// </summary>
-        public bool EnOceanDongle = true;
+        public bool EnOceanDongle = Settings.Default.EnOceanDongle;
         public Config config;
         public Schedule scheduleHandle;
         public ParametersManager parametersManagerInstance;
@@ -76,6 +72,13 @@ namespace IxneTo
         public DataGridView dataGridViewSchedule;
         public Button buttonSaveSchedule;
         public Button buttonRestoreSchedule;
+        public Button buttonNewSchedule;
+        public Button buttonDiscover;
+        public Button buttonSetClock;
+        /// <summary>
+        /// Set while the list is rebuilt, so that selecting the device again sends nothing.
+        /// </summary>
+        private bool refreshingList = false;
 
         /// <summary>
         /// Event names of the log, by event number.
@@ -148,15 +151,52 @@ namespace IxneTo
         public void RefreshIxneToItems()
         {
             IxneToItem.ApplyFilters(IxneToItems, SortField.Id, SortOrder.Ascending);
+            refreshingList = true;
             listBoxIxneToItems.BeginUpdate();
             listBoxIxneToItems.Items.Clear();
             foreach (IxneToItem item in IxneToItems.Where(x => x.visible))
             {
-                listBoxIxneToItems.Items.Add(item.id + "  " + item.description
+                int index = listBoxIxneToItems.Items.Add(item.id + "  " + item.description
                     + ((item.serialNumber != 0) ? "  n° " + item.serialNumber : "")
                     + "  " + item.rssi + "dBm" + (item.locked ? "  verrouillé" : "") + (item.enabled ? "" : "  hors ligne"));
+                if (Util.ConvertHexStringToUint32(item.id) == selectedId)
+                {
+                    listBoxIxneToItems.SelectedIndex = index;
+                }
             }
             listBoxIxneToItems.EndUpdate();
+            refreshingList = false;
+        }
+
+        /// <summary>
+        /// The selected device becomes the one the window works on: its status is asked for, and
+        /// the answer then reads the tab in view.
+        /// </summary>
+        private void listBoxIxneToItems_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (refreshingList || listBoxIxneToItems.SelectedItem == null)
+                return;
+            selectedId = Util.ConvertHexStringToUint32(listBoxIxneToItems.SelectedItem.ToString().Substring(0, 8));
+            readAfterId = true;
+            EnOcean_rpc.sendRPCCommand(selectedId, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_ST, new byte[0], false);
+        }
+
+        /// <summary>
+        /// From now on, devices that answer or are heard are added to the list.
+        /// </summary>
+        private void buttonDiscover_Click(object sender, EventArgs e)
+        {
+            allowDiscover = true;
+            EnOcean_rmcc.sendQueryID();
+        }
+
+        private void buttonSetClock_Click(object sender, EventArgs e)
+        {
+            uint id = 0;
+            if (!checkId(ref id, true))
+                return;
+            EnOcean_app.setEnOceanDate(id);
+            EnOcean_app.setEnOceanTime(id);
         }
 
         public void showIxneToState(int state)
@@ -319,9 +359,19 @@ namespace IxneTo
             //
             // listBoxIxneToItems
             //
-            this.listBoxIxneToItems.Dock = DockStyle.Left;
-            this.listBoxIxneToItems.Width = 380;
+            this.listBoxIxneToItems.Dock = DockStyle.Fill;
             this.listBoxIxneToItems.Name = "listBoxIxneToItems";
+            this.listBoxIxneToItems.SelectedIndexChanged += new EventHandler(this.listBoxIxneToItems_SelectedIndexChanged);
+            this.buttonDiscover = new Button { Text = "Découvrir", AutoSize = true };
+            this.buttonDiscover.Click += new EventHandler(this.buttonDiscover_Click);
+            this.buttonSetClock = new Button { Text = "Régler date et heure", AutoSize = true };
+            this.buttonSetClock.Click += new EventHandler(this.buttonSetClock_Click);
+            FlowLayoutPanel deviceButtons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
+            deviceButtons.Controls.Add(this.buttonDiscover);
+            deviceButtons.Controls.Add(this.buttonSetClock);
+            Panel devices = new Panel { Dock = DockStyle.Left, Width = 380 };
+            devices.Controls.Add(this.listBoxIxneToItems);
+            devices.Controls.Add(deviceButtons);
             //
             // tabPage_status
             //
@@ -360,9 +410,15 @@ namespace IxneTo
             this.dataGridViewSchedule.Columns.Add(new DataGridViewImageColumn { HeaderText = "Actif" });
             this.dataGridViewSchedule.Columns.Add(new DataGridViewImageColumn { HeaderText = "Verrou" });
             this.dataGridViewSchedule.Columns.Add(new DataGridViewButtonColumn { HeaderText = "Supprimer", Text = "X", UseColumnTextForButtonValue = true });
+            this.dataGridViewSchedule.CellMouseClick += (sender, e) => this.scheduleHandle.modifyCell(e);
+            this.buttonNewSchedule = new Button { Text = "Nouveau", AutoSize = true };
+            this.buttonNewSchedule.Click += (sender, e) => this.scheduleHandle.newSchedule();
             this.buttonSaveSchedule = new Button { Text = "Envoyer", Enabled = false, AutoSize = true };
+            this.buttonSaveSchedule.Click += (sender, e) => this.scheduleHandle.sendSchedule();
             this.buttonRestoreSchedule = new Button { Text = "Annuler", Enabled = false, AutoSize = true };
+            this.buttonRestoreSchedule.Click += (sender, e) => this.scheduleHandle.restore_schedule();
             FlowLayoutPanel scheduleButtons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
+            scheduleButtons.Controls.Add(this.buttonNewSchedule);
             scheduleButtons.Controls.Add(this.buttonSaveSchedule);
             scheduleButtons.Controls.Add(this.buttonRestoreSchedule);
             this.tabPage_schedule.Controls.Add(this.dataGridViewSchedule);
@@ -411,7 +467,7 @@ namespace IxneTo
             //
             this.ClientSize = new Size(1000, 560);
             this.Controls.Add(this.tabControl);
-            this.Controls.Add(this.listBoxIxneToItems);
+            this.Controls.Add(devices);
             this.Name = "IxneTo_master";
             this.Text = "IxneTo";
             this.ResumeLayout(false);

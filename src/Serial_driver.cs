@@ -62,11 +62,20 @@ namespace IxneTo
                 }
                 catch (Exception)
                 {
+                    // The port was closed.
                     break;
                 }
                 byte[] received = new byte[count];
                 Array.Copy(buffer, received, count);
-                owner.BeginInvoke(new Action(() => EnOcean_app.rcvProcess(received)));
+                try
+                {
+                    owner.BeginInvoke(new Action(() => EnOcean_app.rcvProcess(received)));
+                }
+                catch (InvalidOperationException)
+                {
+                    // The window is closed.
+                    break;
+                }
             }
         }
 

@@ -92,5 +92,17 @@ namespace IxneTo.Properties
             get { return (string)this["portName"]; }
             set { this["portName"] = value; }
         }
+
+        /// <summary>
+        /// True when the port is an EnOcean dongle; false for a device on a serial cable, which
+        /// takes text commands.
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("True")]
+        public bool EnOceanDongle
+        {
+            get { return (bool)this["EnOceanDongle"]; }
+            set { this["EnOceanDongle"] = value; }
+        }
     }
 }

@@ -30,7 +30,10 @@ namespace IxneTo.Tests
             }
             finally
             {
-                Settings.Default.Reload();
+                Settings.Default.filterSwitch = true;
+                Settings.Default.filterMinimumRSSI = false;
+                Settings.Default.filterSpecificDescription = false;
+                Settings.Default.filterOfflineProducts = true;
             }
         }
 

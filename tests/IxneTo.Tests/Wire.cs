@@ -27,9 +27,10 @@ namespace IxneTo.Tests
             for (int i = 0; i < 100 && !(File.Exists(name + "-port") && File.Exists(name + "-dongle")); i++)
                 Thread.Sleep(50);
             dongle = new FileStream(name + "-dongle", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            Properties.Settings.Default.portName = name + "-port";
             Master = new IxneTo_master();
-            IntPtr handle = Master.Handle;
-            Serial_driver.Open(name + "-port", Master);
+            Master.Show();
+            Assert.EndsWith("-port ouvert\n", Master.rtfLog.Text);
         }
 
         /// <summary>
