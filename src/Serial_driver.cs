@@ -18,6 +18,8 @@ namespace IxneTo
         public static string s_current_id = "00000000";
 
         static SerialPort port;
+        static Thread readThread;
+        static volatile bool closing;
 
         /// <summary>
         /// Opens the port and starts reading it; throws when the port can't be opened.
@@ -28,28 +30,35 @@ namespace IxneTo
             port = new SerialPort(portName, 57600, Parity.None, 8, StopBits.One);
             port.ReadTimeout = 200;
             port.Open();
+            closing = false;
             SerialPort reading = port;
-            Thread thread = new Thread(() => ReadLoop(reading, owner));
-            thread.IsBackground = true;
-            thread.Start();
+            readThread = new Thread(() => ReadLoop(reading, owner));
+            readThread.IsBackground = true;
+            readThread.Start();
         }
 
+        /// <summary>
+        /// Stops the read loop before closing, so that no read is left on a file descriptor that
+        /// the system may give to the next file opened.
+        /// </summary>
         public static void Close()
         {
             if (port != null)
             {
+                closing = true;
+                readThread.Join();
                 port.Close();
                 port = null;
             }
         }
 
         /// <summary>
-        /// Runs until the port is closed.
+        /// Runs until Close or until the port fails.
         /// </summary>
         static void ReadLoop(SerialPort reading, Control owner)
         {
             byte[] buffer = new byte[256];
-            while (reading.IsOpen)
+            while (!closing)
             {
                 int count;
                 try
@@ -62,20 +71,12 @@ namespace IxneTo
                 }
                 catch (Exception)
                 {
-                    // The port was closed.
+                    // The device was unplugged.
                     break;
                 }
                 byte[] received = new byte[count];
                 Array.Copy(buffer, received, count);
-                try
-                {
-                    owner.BeginInvoke(new Action(() => EnOcean_app.rcvProcess(received)));
-                }
-                catch (InvalidOperationException)
-                {
-                    // The window is closed.
-                    break;
-                }
+                owner.BeginInvoke(new Action(() => EnOcean_app.rcvProcess(received)));
             }
         }
 

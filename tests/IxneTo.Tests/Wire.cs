@@ -71,6 +71,7 @@ namespace IxneTo.Tests
         {
             Serial_driver.Close();
             Master.Dispose();
+            dongle.Dispose();
             socat.Kill();
         }
 
