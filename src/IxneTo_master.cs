@@ -115,6 +115,15 @@ namespace IxneTo
             }
         }
 
+        /// <summary>
+        /// Looks for a newer version once the window is on screen.
+        /// </summary>
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            Version.checkversion();
+        }
+
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             Serial_driver.Close();
@@ -469,7 +478,7 @@ namespace IxneTo
             this.Controls.Add(this.tabControl);
             this.Controls.Add(devices);
             this.Name = "IxneTo_master";
-            this.Text = "IxneTo";
+            this.Text = Version.EmitHeader();
             this.ResumeLayout(false);
         }
     }

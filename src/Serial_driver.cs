@@ -27,12 +27,12 @@ namespace IxneTo
         public static void Open(string portName, Control owner)
         {
             Close();
-            port = new SerialPort(portName, 57600, Parity.None, 8, StopBits.One);
-            port.ReadTimeout = 200;
-            port.Open();
+            SerialPort opened = new SerialPort(portName, 57600, Parity.None, 8, StopBits.One);
+            opened.ReadTimeout = 200;
+            opened.Open();
+            port = opened;
             closing = false;
-            SerialPort reading = port;
-            readThread = new Thread(() => ReadLoop(reading, owner));
+            readThread = new Thread(() => ReadLoop(opened, owner));
             readThread.IsBackground = true;
             readThread.Start();
         }

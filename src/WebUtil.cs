@@ -25,7 +25,7 @@ namespace IxneTo
             byte[] buf = new byte[8192];
 
 
-            string postData = "https://device-server.example/ping.php";
+            string postData = Properties.Settings.Default.serverAddress + "ping.php";
 
             // Create the web request
             try
@@ -100,7 +100,7 @@ namespace IxneTo
                 postData = args;
             else
             {
-                postData = "https://" + serverName + "/";
+                postData = Properties.Settings.Default.serverAddress;
                 postData += args;
             }
 
@@ -140,6 +140,7 @@ namespace IxneTo
                     }
                 }
                 while (count > 0);
+                stream.Close();
 
                 return responseString;
             }
@@ -153,6 +154,7 @@ namespace IxneTo
                 {
                     
                     responseString = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                    ex.Response.Close();
                     try
                     {
                         dynamic error = JsonConvert.DeserializeObject(responseString);
@@ -174,7 +176,7 @@ namespace IxneTo
         {
             byte[] buf = new byte[8192];
 
-            string postData = "https://" + serverName + "/";
+            string postData = Properties.Settings.Default.serverAddress;
             postData += args;
             string responseString = "";
 
@@ -211,6 +213,7 @@ namespace IxneTo
                     }
                 }
                 while (count > 0);
+                stream.Close();
 
                 return JsonConvert.DeserializeObject(responseString);
             }
@@ -223,6 +226,7 @@ namespace IxneTo
                 else
                 {
                     responseString = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                    ex.Response.Close();
                     try
                     {
                         return JsonConvert.DeserializeObject(responseString);
@@ -237,7 +241,7 @@ namespace IxneTo
 
         public static object postWeb(string args, byte[] byteArray, string accessToken)
         {
-            string postData = "https://" + serverName + "/";
+            string postData = Properties.Settings.Default.serverAddress;
             postData += args;
 
             byte[] buf = new byte[8192];
@@ -301,6 +305,7 @@ namespace IxneTo
                 else
                 {
                     responseString = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                    ex.Response.Close();
                     try
                     {
                         return JsonConvert.DeserializeObject(responseString);

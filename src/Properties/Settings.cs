@@ -104,5 +104,16 @@ namespace IxneTo.Properties
             get { return (bool)this["EnOceanDongle"]; }
             set { this["EnOceanDongle"] = value; }
         }
+
+        /// <summary>
+        /// Base address of the web server, ending with "/".
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("https://" + WebUtil.serverName + "/")]
+        public string serverAddress
+        {
+            get { return (string)this["serverAddress"]; }
+            set { this["serverAddress"] = value; }
+        }
     }
 }

@@ -27,6 +27,20 @@ namespace IxneTo.Tests
         }
 
         [Fact]
+        public void PortThatCannotBeOpenedIsLoggedAndTheNextOneOpens()
+        {
+            Properties.Settings.Default.portName = "/dev/ixneto-none";
+            using (IxneTo_master master = new IxneTo_master())
+            {
+                master.Show();
+                Assert.StartsWith("Impossible d'ouvrir le port /dev/ixneto-none : ", master.rtfLog.Text);
+            }
+            using (new Wire())
+            {
+            }
+        }
+
+        [Fact]
         public void SelectingADeviceAsksItsStatusOnce()
         {
             using (Wire wire = new Wire())
