@@ -12,7 +12,7 @@ namespace IxneTo.Tests
     /// </summary>
     public class WebTests
     {
-        const string Serials = "serial 0181A001 100001\n";
+        const string Serials = "serial 0181A001 100001\nserial 0181A002 100002\n";
 
         [Theory]
         [InlineData("1.0.0.1", true)]
@@ -70,9 +70,11 @@ namespace IxneTo.Tests
                 master.allowDiscover = true;
                 EnOcean_app.rcvProcess(Wire.Answer(0x0181A001, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_QUERY_ID_ANSWER, new byte[] { 0xD2, 0x01, 0x02 }));
                 EnOcean_app.rcvProcess(Wire.Answer(0x0181A009, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_QUERY_ID_ANSWER, new byte[] { 0xD2, 0x01, 0x02 }));
+                // A third lookup right after: every answer, the refusal too, gave its connection back.
+                EnOcean_app.rcvProcess(Wire.Answer(0x0181A002, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_QUERY_ID_ANSWER, new byte[] { 0xD2, 0x01, 0x04 }));
 
-                Assert.Equal(new uint[] { 100001, 0 }, master.IxneToItems.Select(x => x.serialNumber));
-                Assert.Equal(new[] { "0181A001    n° 100001  -64dBm", "0181A009    -64dBm" }, master.listBoxIxneToItems.Items.Cast<string>());
+                Assert.Equal(new uint[] { 100001, 100002, 0 }, master.IxneToItems.Select(x => x.serialNumber));
+                Assert.Equal(new[] { "0181A001    n° 100001  -64dBm", "0181A002    n° 100002  -64dBm", "0181A009    -64dBm" }, master.listBoxIxneToItems.Items.Cast<string>());
                 master.IxneToItems.Clear();
                 master.SaveIxneToToFile();
             }
