@@ -1,4 +1,6 @@
+using System;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -37,7 +39,9 @@ namespace IxneTo.Tests
                 Assert.Equal("Allumé", master.label_state.Text);
                 Assert.Equal("100", master.label_quota.Text);
                 Assert.True(master.groupBoxQuota.Enabled);
-                Assert.EndsWith(":\tIIXNETO+;B;258;2.05\tU13;12;2026;7\tW14:05:09\tY123456\tV12;1250;-64\tM3;300\tO1\tQ100\n", master.rtfLog.Text);
+                string line = ":\tIIXNETO+;B;258;2.05\tU13;12;2026;7\tW14:05:09\tY123456\tV12;1250;-64\tM3;300\tO1\tQ100";
+                Assert.EndsWith(line + "\n", master.rtfLog.Text);
+                Assert.EndsWith(line + Environment.NewLine, File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IxneTo", "IxneTo.log")));
                 Assert.Equal(new byte[] { 0x08, 0x11, 0x07, 0xFF }, wire.ReadFrame().Skip(6).Take(4));
 
                 EnOcean_app.rcvProcess(Wire.Answer(Device, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_ST, Status));
