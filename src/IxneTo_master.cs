@@ -199,6 +199,16 @@ namespace IxneTo
             EnOcean_rmcc.sendQueryID();
         }
 
+        /// <summary>
+        /// The tab brought into view reads its data from the selected device, if any.
+        /// </summary>
+        private void tabControl_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            uint id = 0;
+            if (checkId(ref id, false))
+                tabSelectiveRefresh(id);
+        }
+
         private void buttonSetClock_Click(object sender, EventArgs e)
         {
             uint id = 0;
@@ -470,6 +480,7 @@ namespace IxneTo
             // tabControl
             //
             this.tabControl.Dock = DockStyle.Fill;
+            this.tabControl.SelectedIndexChanged += new EventHandler(this.tabControl_SelectedIndexChanged);
             this.tabControl.TabPages.AddRange(new TabPage[] { this.tabPage_status, this.tabPage_schedule, this.tabPage_pairs, this.tabPage_parameters, this.tabPage_log });
             //
             // IxneTo_master

@@ -24,9 +24,9 @@ namespace IxneTo.Tests
             using (Wire wire = new Wire())
             {
                 IxneTo_master master = wire.Master;
+                master.tabControl.SelectedTab = master.tabPage_schedule;
                 master.selectedId = Device;
                 master.readAfterId = true;
-                master.tabControl.SelectedTab = master.tabPage_schedule;
 
                 EnOcean_app.rcvProcess(Wire.Answer(Device, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_ST, Status));
 

@@ -93,14 +93,30 @@ namespace IxneTo.Tests
         }
 
         [Fact]
+        public void ChangingTheTabReadsItsDataFromTheSelectedDeviceOnly()
+        {
+            using (Wire wire = new Wire())
+            {
+                wire.Master.selectedId = Device;
+                wire.Master.tabControl.SelectedTab = wire.Master.tabPage_schedule;
+                byte[] frame = wire.ReadFrame();
+                Assert.Equal(new byte[] { 0x08, 0x11, 0x07, 0xFF, 0x01, 0x81, 0xA0, 0x01 }, frame.Skip(6).Take(8));
+
+                wire.Master.selectedId = 0;
+                wire.Master.tabControl.SelectedTab = wire.Master.tabPage_pairs;
+                Assert.True(wire.Silent());
+            }
+        }
+
+        [Fact]
         public void ScheduleIsEditedByClicksThenSentOrRestored()
         {
             using (Wire wire = new Wire())
             {
                 IxneTo_master master = wire.Master;
                 DataGridView grid = master.dataGridViewSchedule;
-                master.selectedId = Device;
                 master.tabControl.SelectedTab = master.tabPage_schedule;
+                master.selectedId = Device;
                 for (int i = 0; i < 9; i++)
                     master.buttonNewSchedule.PerformClick();
                 Assert.Equal(8, grid.Rows.Count);
