@@ -429,7 +429,9 @@ namespace IxneTo
             this.dataGridViewSchedule.Columns.Add(new DataGridViewImageColumn { HeaderText = "Actif" });
             this.dataGridViewSchedule.Columns.Add(new DataGridViewImageColumn { HeaderText = "Verrou" });
             this.dataGridViewSchedule.Columns.Add(new DataGridViewButtonColumn { HeaderText = "Supprimer", Text = "X", UseColumnTextForButtonValue = true });
-            this.dataGridViewSchedule.CellMouseClick += (sender, e) => this.scheduleHandle.modifyCell(e);
+            // modifyCell runs once the grid has finished its own mouse handling: Mono's grid reads
+            // the clicked cell again after raising the event, and "X" may have removed its row.
+            this.dataGridViewSchedule.CellMouseClick += (sender, e) => this.BeginInvoke(new Action(() => this.scheduleHandle.modifyCell(e)));
             this.buttonNewSchedule = new Button { Text = "Nouveau", AutoSize = true };
             this.buttonNewSchedule.Click += (sender, e) => this.scheduleHandle.newSchedule();
             this.buttonSaveSchedule = new Button { Text = "Envoyer", Enabled = false, AutoSize = true };

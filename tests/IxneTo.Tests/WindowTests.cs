@@ -20,10 +20,17 @@ namespace IxneTo.Tests
             return frame.Skip(6).Take(2).ToArray();
         }
 
+        /// <summary>
+        /// Clicks the middle of a cell through the grid's own mouse handling, as a real click does,
+        /// then lets the window run what the click handed on.
+        /// </summary>
         static void Click(DataGridView grid, int column, int row, MouseButtons button = MouseButtons.Left)
         {
-            typeof(DataGridView).GetMethod("OnCellMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(grid, new object[] { new DataGridViewCellMouseEventArgs(column, row, 0, 0, new MouseEventArgs(button, 1, 0, 0, 0)) });
+            Rectangle cell = grid.GetCellDisplayRectangle(column, row, false);
+            MouseEventArgs e = new MouseEventArgs(button, 1, cell.X + cell.Width / 2, cell.Y + cell.Height / 2, 0);
+            foreach (string handler in new string[] { "OnMouseDown", "OnMouseUp", "OnMouseClick" })
+                typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { e });
+            Application.DoEvents();
         }
 
         [Fact]
