@@ -127,10 +127,11 @@ namespace IxneTo {
         /// </summary>
         static byte[] frameToSend = new byte[500];
         /// <summary>
-        /// Running checksum shared by send_command and enoceanCommandRcv; a send while a frame is
-        /// being received resets it and corrupts the receive check.
+        /// Running checksum of enoceanCommandRcv. send_command keeps its own in sendCrc, so a send
+        /// while a frame is being received leaves the receive check alone.
         /// </summary>
         static byte crc;
+        static byte sendCrc;
         static int frameIndex;
 
         /// <summary>
@@ -236,7 +237,7 @@ namespace IxneTo {
         static void send_and_compute_crc(byte byteToSend)
         {
             frame_put(byteToSend);
-            crc = Util.calc_CRC(byteToSend, crc);
+            sendCrc = Util.calc_CRC(byteToSend, sendCrc);
         }
 
         /// <summary>
@@ -246,7 +247,7 @@ namespace IxneTo {
         /// </summary>
         public static void send_command(byte[] dataFrame, byte[] optionalDataFrame, EnOceanPacketType packet_type, int un_data_length, int uc_optional_length)
         {
-            crc = 0;
+            sendCrc = 0;
             frameIndex = 0;
             frame_put(0x55);
             send_and_compute_crc((byte)((un_data_length >> 8) & 0xFF));
@@ -255,10 +256,10 @@ namespace IxneTo {
             // loop below still copies all of it.
             send_and_compute_crc((byte)(uc_optional_length));
             send_and_compute_crc((byte)((int)packet_type));
-            frame_put(crc);
+            frame_put(sendCrc);
             // The data checksum restarts here and covers data and optional data together, not the
             // header.
-            crc = 0;
+            sendCrc = 0;
             int index = 0;
             while (un_data_length != 0) {
                 send_and_compute_crc(dataFrame[index]);
@@ -272,7 +273,7 @@ namespace IxneTo {
                 index++;
                 uc_optional_length--;
             }
-            frame_put(crc);
+            frame_put(sendCrc);
             Console.Write("TX: ");
             for (int i = 0; i < frameIndex; i++) Console.Write("{0:X2} ", frameToSend[i]);
             Console.WriteLine();

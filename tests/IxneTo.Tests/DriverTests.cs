@@ -26,6 +26,12 @@ namespace IxneTo.Tests
                 Assert.Equal(EnOceanPacketType.ENOCEAN_PACKET_TYPE_REMOTE_MAN_COMMAND, EnOcean_driver.getPacketType());
                 Assert.Equal(new byte[] { 0x08, 0x0A, 0x07, 0xFF, 0x00, 0x3C }, EnOcean_driver.getRawData().Take(6));
                 Assert.Equal(new byte[] { 0x01, 0xA2, 0xB3, 0xC4, 0, 0, 0, 0, 0xFF, 0 }, EnOcean_driver.getRawOptionalData());
+
+                // A command sent while an answer is half received leaves that answer's check alone.
+                byte[] answer = Wire.Answer(0x01A2B3C4, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_ST, new byte[] { 1, 2, 3 });
+                Feed(answer.Take(8).ToArray());
+                EnOcean_rpc.sendRPCCommand(0x01A2B3C4, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_ST, new byte[0], false);
+                Assert.True(Feed(answer.Skip(8).ToArray()));
             }
         }
 
