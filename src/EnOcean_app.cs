@@ -45,8 +45,8 @@ namespace IxneTo
 
         /// <summary>
         /// Bytes are fed to the driver one at a time, and a frame is handled only when the driver
-        /// reports it complete. A return in any branch stops handling the rest of this buffer, not
-        /// just the current frame.
+        /// reports it complete. Each branch ends with the current frame, and the rest of this
+        /// buffer is handled after it.
         /// </summary>
         public static void rcvProcess(byte[] byte_read)
         {
@@ -68,11 +68,11 @@ namespace IxneTo
                             int secondAction = -1;
                             System.Console.WriteLine("ENOCEAN_PACKET_TYPE_RADIO_ERP1");
 
-                            // A frame the RPS parser rejects ends processing of the buffer here,
-                            // before any list or UI update.
+                            // A frame the RPS parser rejects ends here, before any list or UI
+                            // update.
                             if (!EnOcean_rps.EnOceanAppRPSProcess(EnOcean_driver.getRawData(), EnOcean_driver.getRawOptionalData(),  ref rssi, ref sourceId, ref button, ref str, ref state, ref secondAction))
                             {
-                                return;
+                                break;
                             }
                             // Ids are compared as 8-digit uppercase hex strings, so every lookup
                             // must format sourceId with "X8" as well.
@@ -131,26 +131,32 @@ namespace IxneTo
                                         break;
                                     }
                                     int productState = data[22];
+                                    // Multi-byte fields arrive in the opposite byte order to
+                                    // BitConverter's, so each one is swapped. For example, bytes
+                                    // 12 34 at offset 17 give 0x1234.
+                                    string sn = Util.SwapBytes32(System.BitConverter.ToUInt32(data, 12)).ToString();
+                                    string date = Util.ConvertDateBytesToDateString(data, 5) + "-" + data[8].ToString();
+                                    string softVersion = data[3] + "." + data[4].ToString("D2");
+                                    string hardVersion = System.Convert.ToChar(data[0]).ToString();
+                                    string eventToday = data[21].ToString();
+                                    string totalEvents = Util.SwapBytes16(System.BitConverter.ToUInt16(data, 19)).ToString();
+                                    string time = Util.ConvertDateBytesToTimeString(data, 9);
 
                                     // The detail labels are overwritten only for the currently
-                                    // selected device. The log line below still reads those
-                                    // labels, so for any other device it carries whatever values
-                                    // they last held.
+                                    // selected device. The log line below is made from this
+                                    // frame's own values, whichever device sent it.
                                     if(IxneToMasterInstance.selectedId == sourceId)
                                     {   
-                                        // Multi-byte fields arrive in the opposite byte order to
-                                        // BitConverter's, so each one is swapped. For example,
-                                        // bytes 12 34 at offset 17 give 0x1234.
-                                        IxneToMasterInstance.label_sn.Text = Util.SwapBytes32(System.BitConverter.ToUInt32(data, 12)).ToString();
+                                        IxneToMasterInstance.label_sn.Text = sn;
                                         IxneToMasterInstance.label_product.Text = "IxneTo+";
-                                        IxneToMasterInstance.label_date.Text = Util.ConvertDateBytesToDateString(data, 5) + "-" + data[8].ToString();
-                                        IxneToMasterInstance.label_soft_version.Text = data[3] + "." + data[4].ToString("D2");
-                                        IxneToMasterInstance.label_hard_version.Text = System.Convert.ToChar(data[0]).ToString();
-                                        IxneToMasterInstance.label_event_today.Text = data[21].ToString();
-                                        IxneToMasterInstance.label_totatl_events.Text = Util.SwapBytes16(System.BitConverter.ToUInt16(data, 19)).ToString();
+                                        IxneToMasterInstance.label_date.Text = date;
+                                        IxneToMasterInstance.label_soft_version.Text = softVersion;
+                                        IxneToMasterInstance.label_hard_version.Text = hardVersion;
+                                        IxneToMasterInstance.label_event_today.Text = eventToday;
+                                        IxneToMasterInstance.label_totatl_events.Text = totalEvents;
                                         IxneToMasterInstance.label_chipID.Text = sourceId.ToString("X8");
                                         IxneToMasterInstance.label_rssi.Text = rssi.ToString() + "dBm";
-                                        IxneToMasterInstance.label_time.Text = Util.ConvertDateBytesToTimeString(data, 9);
+                                        IxneToMasterInstance.label_time.Text = time;
                                         IxneToMasterInstance.showIxneToState(productState);
                                         IxneToMasterInstance.label_sysaro_voltage.Text = data[16] + "V";
                                         // The internal voltage is sent in hundredths of a volt, so
@@ -186,18 +192,18 @@ namespace IxneTo
                                     // The line is tab-separated, and each section begins with a
                                     // letter tag. The date dashes become semicolons so that the
                                     // fields inside each section share one separator.
-                                    var logString = "\tI" + IxneToMasterInstance.label_product.Text.ToUpper() + ";"
-                                                    + IxneToMasterInstance.label_hard_version.Text + ";"
+                                    var logString = "\tI" + "IXNETO+" + ";"
+                                                    + hardVersion + ";"
                                                     + Util.SwapBytes16(System.BitConverter.ToUInt16(data, 1)) + ";"
-                                                    + IxneToMasterInstance.label_soft_version.Text + "\tU"
-                                                    + IxneToMasterInstance.label_date.Text.Replace("-", ";") + "\tW"
-                                                    + IxneToMasterInstance.label_time.Text + "\tY"
-                                                    + IxneToMasterInstance.label_sn.Text + "\tV"
-                                                    + IxneToMasterInstance.label_sysaro_voltage.Text.Replace("V", "") + ";"
+                                                    + softVersion + "\tU"
+                                                    + date.Replace("-", ";") + "\tW"
+                                                    + time + "\tY"
+                                                    + sn + "\tV"
+                                                    + data[16] + ";"
                                                     + Util.SwapBytes16(System.BitConverter.ToUInt16(data, 17)) + ";"
                                                     + rssi + "\tM"
-                                                    + IxneToMasterInstance.label_event_today.Text + ";"
-                                                    + IxneToMasterInstance.label_totatl_events.Text + "\tO"
+                                                    + eventToday + ";"
+                                                    + totalEvents + "\tO"
                                                     + data[22] + "\tQ"
                                                     + Util.SwapBytes16(System.BitConverter.ToUInt16(data, 23));
 
@@ -254,7 +260,7 @@ namespace IxneTo
 
                                 case EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_WRITE_PAIR:
                                     /* Write pair */
-                                    return;
+                                    break;
 
                                 case EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_INFO:
                                     /* Read info - Selective repeater */
@@ -308,11 +314,11 @@ namespace IxneTo
 
                                 case EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_WRITE_SCHEDULE:
                                     /* Write schedule */
-                                    return;
+                                    break;
 
                                 case EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_WRITE_DESCRIPTION:
                                     /* Write description */
-                                    return;
+                                    break;
 
                                 case EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_SPOOL:
                                     /* Spooler upload */
@@ -388,15 +394,14 @@ namespace IxneTo
 
                                     break;
 
-                                // Unhandled function numbers return and skip the rest of the
-                                // buffer.
+                                // Unhandled function numbers are passed over.
                                 default:
-                                    return;
+                                    break;
                             }
                             break;
 
                         default:    /* ENOCEAN_PACKET_TYPE_UNKNOW */
-                            return;
+                            break;
                     }
                 }
             }

@@ -270,8 +270,13 @@ namespace IxneTo
                 IxneToMasterInstance.dataGridViewSchedule.Rows[IxneToMasterInstance.dataGridViewSchedule.Rows.Count - 1].Cells[10].Value = Properties.Resources.blank;
             }
             // Runs last so the action colour and the lock cell look are set from the decoded
-            // action, replacing the values set above.
+            // action, replacing the values set above; an Allumer row then takes its decoded lock
+            // back, since that is the one action whose lock is a choice.
             scheduleFormatCell(cell);
+            if (actionValue == 1 && (scheduleItem & 0x0020) != 0)
+            {
+                cell[10].Value = Properties.Resources.checkmark;
+            }
         }
 
         /// <summary>
@@ -304,16 +309,15 @@ namespace IxneTo
         }
 
         /// <summary>
-        /// Stores the pending string as the config before sending, so later saves compare against
+        /// Stores the pending string as the config once it is sent, so later saves compare against
         /// what was sent.
         /// </summary>
         public void sendSchedule()
         {
-            IxneToMasterInstance.config.scheduleString = newScheduleString;
             if (IxneToMasterInstance.EnOceanDongle == false)
             {
                 // Serial form: "/SS" followed by the hex string and CRLF.
-                Util.SendCommand("/SS" + IxneToMasterInstance.config.scheduleString + "\r\n", false);
+                Util.SendCommand("/SS" + newScheduleString + "\r\n", false);
             }
             else
             {
@@ -321,14 +325,15 @@ namespace IxneTo
                 uint id = 0;
 
 
-                // Returns with nothing sent when no device id is available, but the config string
-                // was already replaced above and the buttons stay as they were.
+                // Returns with nothing sent when no device id is available, leaving the config
+                // string and the buttons as they were.
                 if (!IxneToMasterInstance.checkId(ref id, true))
                     return;
                 SetSchedule = Util.HexStringToByteArray(newScheduleString, 16);
                 EnOcean_rpc.sendRPCCommand(id, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_WRITE_SCHEDULE, SetSchedule, false);
             }
 
+            IxneToMasterInstance.config.scheduleString = newScheduleString;
             //Disable Save Button
             IxneToMasterInstance.buttonSaveSchedule.Enabled = false;
             IxneToMasterInstance.buttonRestoreSchedule.Enabled = false;

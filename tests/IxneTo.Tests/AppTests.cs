@@ -44,6 +44,14 @@ namespace IxneTo.Tests
                 Assert.EndsWith(line + Environment.NewLine, File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IxneTo", "IxneTo.log")));
                 Assert.Equal(new byte[] { 0x08, 0x11, 0x07, 0xFF }, wire.ReadFrame().Skip(6).Take(4));
 
+                // The status of a device not selected leaves the labels, and logs its own values.
+                byte[] other = (byte[])Status.Clone();
+                other[4] = 6;
+                other[15] = 0x41;
+                EnOcean_app.rcvProcess(Wire.Answer(0x0181A002, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_ST, other));
+                Assert.Equal("123456", master.label_sn.Text);
+                Assert.EndsWith(":\tIIXNETO+;B;258;2.06\tU13;12;2026;7\tW14:05:09\tY123457\tV12;1250;-64\tM3;300\tO1\tQ100\n", master.rtfLog.Text);
+
                 EnOcean_app.rcvProcess(Wire.Answer(Device, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_ST, Status));
                 Assert.True(wire.Silent());
             }
@@ -55,9 +63,9 @@ namespace IxneTo.Tests
             using (IxneTo_master master = new IxneTo_master())
             {
                 // Row 0: enabled, Monday and Sunday, Verrouiller at 07:00. Row 1: Allumer at 23:00,
-                // disabled. The other six: Eteindre at 00:00, disabled, with the lock mark that
-                // Eteindre always shows.
-                byte[] schedule = { 0xC1, 0xE7, 0x00, 0x57, 0, 0x20, 0, 0x20, 0, 0x20, 0, 0x20, 0, 0x20, 0, 0x20 };
+                // disabled. Row 2: Allumer and locked at 05:00. The other five: Eteindre at 00:00,
+                // disabled, with the lock mark that Eteindre always shows.
+                byte[] schedule = { 0xC1, 0xE7, 0x00, 0x57, 0x00, 0x65, 0, 0x20, 0, 0x20, 0, 0x20, 0, 0x20, 0, 0x20 };
                 EnOcean_app.rcvProcess(Wire.Answer(Device, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_READ_SCHEDULE, schedule));
 
                 Assert.Equal(8, master.dataGridViewSchedule.Rows.Count);
@@ -69,7 +77,7 @@ namespace IxneTo.Tests
                 Assert.Equal("23:00", master.dataGridViewSchedule.Rows[1].Cells[8].Value);
 
                 master.scheduleHandle.saveSchedule();
-                Assert.Equal("C1E70057" + string.Concat(Enumerable.Repeat("0020", 6)), master.scheduleHandle.newScheduleString);
+                Assert.Equal("C1E700570065" + string.Concat(Enumerable.Repeat("0020", 5)), master.scheduleHandle.newScheduleString);
                 Assert.False(master.buttonSaveSchedule.Enabled);
             }
         }
@@ -97,7 +105,11 @@ namespace IxneTo.Tests
                 new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }.CopyTo(pairs, 4);
                 new byte[] { 0xFE, 0xF0, 0x00, 0x02 }.CopyTo(pairs, 36);
                 master.readAfterId = true;
-                EnOcean_app.rcvProcess(Wire.Answer(Device, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_READ_PAIR, pairs));
+                // A write acknowledgement and the dongle's response to a command, read in the same
+                // buffer as the answer, don't keep it from being handled.
+                byte[] before = Wire.Answer(Device, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_WRITE_PAIR, new byte[0])
+                    .Concat(Wire.Frame((EnOceanPacketType)0x02, new byte[] { 0 }, new byte[0])).ToArray();
+                EnOcean_app.rcvProcess(before.Concat(Wire.Answer(Device, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_READ_PAIR, pairs)).ToArray());
 
                 Assert.Equal(new[] { "FEF00001", "FEF00002" }, master.listBoxPairs.Items.Cast<string>());
                 Assert.False(master.readAfterId);
