@@ -36,7 +36,7 @@ namespace IxneTo
                 if (ServicePointManager.SecurityProtocol.Equals(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls))
                 {
                     //Poor man's update: nuke all the old protocols.
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 }
 
                 HttpWebRequest request = WebRequest.Create(postData) as HttpWebRequest;
@@ -47,9 +47,12 @@ namespace IxneTo
                 request.PreAuthenticate = true;
                 request.AllowWriteStreamBuffering = false;
 
-                request.BeginGetResponse(new AsyncCallback(ResponseCallback), request);
-
+                // Set before the request starts, so that a callback that runs at once clears it.
                 connectionInProgress = true;
+
+                IAsyncResult result = request.BeginGetResponse(new AsyncCallback(ResponseCallback), request);
+                // Timeout holds for GetResponse only: the asynchronous request is aborted once it passes.
+                System.Threading.ThreadPool.RegisterWaitForSingleObject(result.AsyncWaitHandle, (state, timedOut) => { if (timedOut) request.Abort(); }, null, request.Timeout, true);
 
                 return true;
             }
@@ -94,6 +97,9 @@ namespace IxneTo
         public static string getWeb(string args, bool absolutePath=false)
         {
             byte[] buf = new byte[8192];
+            // UTF-8, decoded across reads, so that a character split by a read stays whole.
+            char[] chars = new char[buf.Length];
+            System.Text.Decoder utf8 = System.Text.Encoding.UTF8.GetDecoder();
 
             string postData;
             if (absolutePath)
@@ -114,7 +120,7 @@ namespace IxneTo
 
                 if (ServicePointManager.SecurityProtocol.Equals(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls))
                 {
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 }
 
@@ -135,7 +141,7 @@ namespace IxneTo
                     // string was reached. If so, count is zero.
                     if (count != 0)
                     {
-                        tempString = System.Text.Encoding.ASCII.GetString(buf, 0, count);
+                        tempString = new string(chars, 0, utf8.GetChars(buf, 0, count, chars, 0));
                         responseString = responseString + tempString;
                     }
                 }
@@ -175,6 +181,9 @@ namespace IxneTo
         public static object getWebJson(string args)
         {
             byte[] buf = new byte[8192];
+            // UTF-8, decoded across reads, so that a character split by a read stays whole.
+            char[] chars = new char[buf.Length];
+            System.Text.Decoder utf8 = System.Text.Encoding.UTF8.GetDecoder();
 
             string postData = Properties.Settings.Default.serverAddress;
             postData += args;
@@ -189,7 +198,7 @@ namespace IxneTo
                 if (ServicePointManager.SecurityProtocol.Equals(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls))
                 {
                     //Poor man's update: nuke all the old protocols.
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 }
 
                 HttpWebRequest request = WebRequest.Create(postData) as HttpWebRequest;
@@ -208,7 +217,7 @@ namespace IxneTo
                     // string was reached. If so, count is zero.
                     if (count != 0)
                     {
-                        tempString = System.Text.Encoding.ASCII.GetString(buf, 0, count);
+                        tempString = new string(chars, 0, utf8.GetChars(buf, 0, count, chars, 0));
                         responseString = responseString + tempString;
                     }
                 }
@@ -245,6 +254,9 @@ namespace IxneTo
             postData += args;
 
             byte[] buf = new byte[8192];
+            // UTF-8, decoded across reads, so that a character split by a read stays whole.
+            char[] chars = new char[buf.Length];
+            System.Text.Decoder utf8 = System.Text.Encoding.UTF8.GetDecoder();
 
             string responseString = "";
 
@@ -257,7 +269,7 @@ namespace IxneTo
                 if (ServicePointManager.SecurityProtocol.Equals(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls))
                 {
                     //Poor man's update: nuke all the old protocols.
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 }
 
                 HttpWebRequest request = WebRequest.Create(postData) as HttpWebRequest;
@@ -287,7 +299,7 @@ namespace IxneTo
                         // string was reached. If so, count is zero.
                         if (count != 0)
                         {
-                            tempString = System.Text.Encoding.ASCII.GetString(buf, 0, count);
+                            tempString = new string(chars, 0, utf8.GetChars(buf, 0, count, chars, 0));
                             responseString = responseString + tempString;
                         }
                     }

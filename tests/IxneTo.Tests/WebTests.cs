@@ -1,5 +1,7 @@
 using Newtonsoft.Json.Linq;
+using System;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -88,6 +90,23 @@ namespace IxneTo.Tests
                 byte[] body = Encoding.ASCII.GetBytes("{\"id\": \"0181A001\"}");
                 Assert.Equal("0181A001", (string)((JObject)WebUtil.postWeb("api/devices.php", body, "jeton"))["id"]);
                 Assert.True(((JObject)WebUtil.postWeb("api/devices.php", body, "")).ContainsKey("error"));
+            }
+        }
+
+        [Fact]
+        public void EveryRequestTurnsAnOldRuntimesSsl3AndTls10IntoTls12()
+        {
+            using (new WebServer(Serials))
+            {
+                foreach (Action request in new Action[] { () => WebUtil.check_connection(), () => WebUtil.getWeb("ping.php"),
+                    () => WebUtil.getWebJson("api/GetSerialFromID.php?EnOceanID=0181A001"), () => WebUtil.postWeb("api/devices.php", new byte[0], "jeton") })
+                {
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls;
+                    request();
+                    Assert.Equal(SecurityProtocolType.Tls12, ServicePointManager.SecurityProtocol);
+                }
+                for (int i = 0; i < 100 && WebUtil.connectionInProgress; i++)
+                    Thread.Sleep(50);
             }
         }
 
