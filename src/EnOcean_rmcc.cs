@@ -79,7 +79,7 @@ namespace IxneTo
         /// </summary>
         public static rmccData ByteArrayToMainData(byte[] byteArray)
         {
-            if (byteArray == null || byteArray.Length < 9)
+            if (byteArray == null || byteArray.Length < 11)
             {
                 throw new ArgumentException("Byte array is too short to convert to MainData.");
             }
@@ -87,8 +87,7 @@ namespace IxneTo
             ushort manufacturerId = Util.SwapBytes16(BitConverter.ToUInt16(byteArray, 2));
             byte[] eep = new byte[3];
             Array.Copy(byteArray, 4, eep, 0, 3);
-            // Reading 4 bytes from offset 7 needs at least 11 bytes; a 9- or 10-byte array passes
-            // the length check but throws here.
+            // Reading 4 bytes from offset 7 needs at least 11 bytes, as the length check asks.
             uint rssi = BitConverter.ToUInt32(byteArray, 7);
 
             return new rmccData(functionNumber, manufacturerId, eep, rssi);
@@ -100,7 +99,7 @@ namespace IxneTo
         /// </summary>
         public static OptionalData ByteArrayToOptionalData(byte[] byteArray)
         {
-            if (byteArray == null || byteArray.Length < 9)
+            if (byteArray == null || byteArray.Length < 10)
             {
                 throw new ArgumentException("Byte array is too short to convert to OptionalData.");
             }
@@ -108,8 +107,7 @@ namespace IxneTo
             uint sourceId = Util.SwapBytes32(BitConverter.ToUInt32(byteArray, 0));
             uint destinationId = Util.SwapBytes32(BitConverter.ToUInt32(byteArray, 4));
             byte rssi = byteArray[8];
-            // Index 9 needs 10 bytes; a 9-byte array passes the check but throws
-            // IndexOutOfRangeException here.
+            // Index 9 needs 10 bytes, as the length check asks.
             byte sendWithDelay = byteArray[9];
 
             return new OptionalData(sourceId, destinationId, rssi, sendWithDelay);
