@@ -24,9 +24,9 @@ namespace IxneTo
         /// </summary>
         public static void setEnOceanDate(uint id)
         {
-            System.DateTime UTCdate = System.DateTime.Now;
+            System.DateTime now = System.DateTime.Now;
 
-            byte[] data = { (byte)(UTCdate.Year - 2000), (byte)UTCdate.Month, (byte)UTCdate.Day };
+            byte[] data = { (byte)(now.Year - 2000), (byte)now.Month, (byte)now.Day };
 
             EnOcean_rpc.sendRPCCommand(id, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_SET_DATE, data, false);
         }
@@ -36,9 +36,9 @@ namespace IxneTo
         /// </summary>
         public static void setEnOceanTime(uint id)
         {
-            System.DateTime UTCdate = System.DateTime.Now;
+            System.DateTime now = System.DateTime.Now;
 
-            byte[] data = { (byte)UTCdate.Hour, (byte)UTCdate.Minute, (byte)UTCdate.Second };
+            byte[] data = { (byte)now.Hour, (byte)now.Minute, (byte)now.Second };
 
             EnOcean_rpc.sendRPCCommand(id, EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_SET_CLOCK, data, false);
         }
@@ -62,32 +62,32 @@ namespace IxneTo
                     {
                         case EnOceanPacketType.ENOCEAN_PACKET_TYPE_RADIO_ERP1:   /* ENOCEAN_PACKET_TYPE_RADIO_ERP1 */
 
-                            int button = 0;
-                            int str = -1;
+                            int rorg = 0;
+                            int input = -1;
                             int state = -1;
                             int secondAction = -1;
                             System.Console.WriteLine("ENOCEAN_PACKET_TYPE_RADIO_ERP1");
 
                             // A frame the RPS parser rejects ends here, before any list or UI
                             // update.
-                            if (!EnOcean_rps.EnOceanAppRPSProcess(EnOcean_driver.getRawData(), EnOcean_driver.getRawOptionalData(),  ref rssi, ref sourceId, ref button, ref str, ref state, ref secondAction))
+                            if (!EnOcean_rps.EnOceanAppRPSProcess(EnOcean_driver.getRawData(), EnOcean_driver.getRawOptionalData(),  ref rssi, ref sourceId, ref rorg, ref input, ref state, ref secondAction))
                             {
                                 break;
                             }
                             // Ids are compared as 8-digit uppercase hex strings, so every lookup
                             // must format sourceId with "X8" as well.
-                            var newItem = new IxneToItem(rssi, sourceId.ToString("X8"), "", 0, button, -1, -1);
+                            var newItem = new IxneToItem(rssi, sourceId.ToString("X8"), "", 0, rorg, -1, -1);
                             var item = IxneToMasterInstance.IxneToItems.FirstOrDefault(x => x.id == newItem.id);
                             var containedDescription = item == null ? "" : item.description;
                             // The button text is built only when all three parsed values are
-                            // known. For example, str 1 with state 1 gives "B ON", and str 0 with
-                            // state 0 gives "A OFF".
-                            var containedButton = (str == -1 || state == -1 || secondAction == -1) ? "" : ((str == 1) ? "B" : "A")
+                            // known. For example, input 1 with state 1 gives "B ON", and input 0
+                            // with state 0 gives "A OFF".
+                            var containedButton = (input == -1 || state == -1 || secondAction == -1) ? "" : ((input == 1) ? "B" : "A")
                                      + " " + ((state == 1) ? "ON" : "OFF");
                             /* if we got the state, update the description to show the last requested button state */
-                            var description = Util.ModifyButtonDescription(containedDescription, containedButton, button);
+                            var description = Util.ModifyButtonDescription(containedDescription, containedButton, rorg);
 
-                            newItem.input = str;
+                            newItem.input = input;
                             newItem.state = state;
                             /* id is already in the list, only update vital data */
                             if (item == null)
@@ -153,7 +153,7 @@ namespace IxneTo
                                         IxneToMasterInstance.label_soft_version.Text = softVersion;
                                         IxneToMasterInstance.label_hard_version.Text = hardVersion;
                                         IxneToMasterInstance.label_event_today.Text = eventToday;
-                                        IxneToMasterInstance.label_totatl_events.Text = totalEvents;
+                                        IxneToMasterInstance.label_total_events.Text = totalEvents;
                                         IxneToMasterInstance.label_chipID.Text = sourceId.ToString("X8");
                                         IxneToMasterInstance.label_rssi.Text = rssi.ToString() + "dBm";
                                         IxneToMasterInstance.label_time.Text = time;
@@ -333,7 +333,7 @@ namespace IxneTo
                                     // The time fields are stored in reverse order: hour at byte
                                     // 12, minute at byte 11, second at byte 10. The year is an
                                     // offset from 2000, so 24 prints as 2024.
-                                    var logString2 = "\tF" + data[0] + ";"
+                                    var eventLogString = "\tF" + data[0] + ";"
                                                         + data[1] + "\tM"
                                                         + Util.SwapBytes32((uint)System.BitConverter.ToInt32(data, 2)) + "\tU"
                                                         + data[13].ToString("D2") + "/" + data[14].ToString("D2") + "/" + (data[15] + 2000) + "\tW"
@@ -343,22 +343,22 @@ namespace IxneTo
 
                                     // Event names are replaced before the line is written, so the
                                     // screen and the file show the same text.
-                                    IxneToMasterInstance.replaceEventName(ref logString2);
-                                    IxneToMasterInstance.rtfLog.AppendText(System.DateTime.Now.ToString("HH:mm:ss") + ":" + logString2 + "\n");
-                                    IxneToMasterInstance.logAddToFile(System.DateTime.Now.ToString("HH:mm:ss") + ":" + logString2);
+                                    IxneToMasterInstance.replaceEventName(ref eventLogString);
+                                    IxneToMasterInstance.rtfLog.AppendText(System.DateTime.Now.ToString("HH:mm:ss") + ":" + eventLogString + "\n");
+                                    IxneToMasterInstance.logAddToFile(System.DateTime.Now.ToString("HH:mm:ss") + ":" + eventLogString);
                                     break;
 
                                 case EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_QUERY_ID_ANSWER:
                                     /* Discovery */
                                     System.Console.WriteLine("ENOCEAN_FUNCTION_NUMBER_QUERY_ID_ANSWER");
-                                    // Only byte 0, the button count, is used, so a single byte is
+                                    // Only byte 0, the device's RORG, is used, so a single byte is
                                     // enough.
                                     if (data == null || data.Length < 1)
                                     {
                                         break;
                                     }
-                                    var blueButtonsNumber = data[0];
-                                    var discoveredItem = new IxneToItem(rssi, sourceId.ToString("X8"), "", 0, blueButtonsNumber, -1, -1);
+                                    var discoveredRorg = data[0];
+                                    var discoveredItem = new IxneToItem(rssi, sourceId.ToString("X8"), "", 0, discoveredRorg, -1, -1);
 
                                     var desiredProduct = IxneToMasterInstance.IxneToItems.FirstOrDefault(x => x.id == discoveredItem.id);
                                     if (desiredProduct == null)

@@ -44,7 +44,7 @@ namespace IxneTo
         public Label label_soft_version;
         public Label label_hard_version;
         public Label label_event_today;
-        public Label label_totatl_events;
+        public Label label_total_events;
         public Label label_chipID;
         public Label label_rssi;
         public Label label_time;
@@ -405,7 +405,7 @@ namespace IxneTo
             this.label_sysaro_voltage = AddField(status, "Tension Sysaro");
             this.label_InternalVoltage = AddField(status, "Tension interne");
             this.label_event_today = AddField(status, "Evénements du jour");
-            this.label_totatl_events = AddField(status, "Total des événements");
+            this.label_total_events = AddField(status, "Total des événements");
             this.label_rssi = AddField(status, "Réception");
             this.tabPage_status.Controls.Add(status);
             //
