@@ -94,8 +94,8 @@ namespace IxneTo
         }
 
         /// <summary>
-        /// Reads the source ID from offset 0 and the destination from offset 4; the send order in
-        /// sendQueryID is the opposite.
+        /// Reads the destination ID from offset 0 and the source from offset 4, the order that
+        /// sendQueryID writes.
         /// </summary>
         public static OptionalData ByteArrayToOptionalData(byte[] byteArray)
         {
@@ -104,13 +104,13 @@ namespace IxneTo
                 throw new ArgumentException("Byte array is too short to convert to OptionalData.");
             }
 
-            uint sourceId = Util.SwapBytes32(BitConverter.ToUInt32(byteArray, 0));
-            uint destinationId = Util.SwapBytes32(BitConverter.ToUInt32(byteArray, 4));
+            uint destinationId = Util.SwapBytes32(BitConverter.ToUInt32(byteArray, 0));
+            uint sourceId = Util.SwapBytes32(BitConverter.ToUInt32(byteArray, 4));
             byte rssi = byteArray[8];
             // Index 9 needs 10 bytes, as the length check asks.
             byte sendWithDelay = byteArray[9];
 
-            return new OptionalData(sourceId, destinationId, rssi, sendWithDelay);
+            return new OptionalData(destinationId, sourceId, rssi, sendWithDelay);
         }
 
         /* parse function for rmcc */
@@ -121,7 +121,7 @@ namespace IxneTo
             rcvFunctionNumber = (EnOceanFunctionNumber)mainData.unFunctionNumber;
             switch (rcvFunctionNumber)
             {
-                case EnOceanFunctionNumber.ENOCEAN_FUNCTION_NB_QUERY_ID:
+                case EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_QUERY_ID:
                     break;
                 default:
                     break;
