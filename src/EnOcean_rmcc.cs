@@ -45,7 +45,7 @@ namespace IxneTo
             eep[0] = 0;
             eep[1] = 0;
             eep[2] = 0;
-            rmccData rmccData = new rmccData(0x0004, 0x07FF, eep, 0xFF);
+            rmccData rmccData = new rmccData((ushort)EnOceanFunctionNumber.ENOCEAN_FUNCTION_NUMBER_QUERY_ID, 0x07FF, eep, 0xFF);
             // Source ID is parsed from the current ID string held by Serial_driver.
             OptionalData optionalData = new OptionalData(ENOCEAN_BROADCAST_DESTINATION_ID, Util.ConvertHexStringToUint32(Serial_driver.s_current_id), 0xFF, 0x00);
             // Fields are written high byte first. Function 0x0004 gives dataFrame[0]=0x00,

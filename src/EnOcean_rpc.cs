@@ -253,7 +253,7 @@ namespace IxneTo
             if (broadcast)
             {
                 optionalData = new OptionalData(
-                    0xFFFFFFFF,
+                    EnOcean_rmcc.ENOCEAN_BROADCAST_DESTINATION_ID,
                     Util.ConvertHexStringToUint32(Serial_driver.s_current_id),
                     0xFF, 0);
             }

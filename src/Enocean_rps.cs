@@ -22,7 +22,7 @@ namespace IxneTo
             // The optional data carries RSSI as a positive magnitude, so it is negated into dBm.
             rssi = -rawOptionalData[5];
 
-            if (rorg == 0xf6)
+            if (rorg == EnOcean_app.SWITCH_RORG)
             {
                 Console.WriteLine("Input value=" + rawData[1].ToString("X"));
 

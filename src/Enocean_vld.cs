@@ -24,7 +24,7 @@ namespace IxneTo
             uint rorg_id;
             rorg_id = Util.ConvertHexStringToUint32(Serial_driver.s_current_id);
 
-            dataFrame[0] = 0xd2;
+            dataFrame[0] = EnOcean_app.IXNETO_RORG;
 
             for (i = 0; i < dataSize; i++)
             {

@@ -87,17 +87,17 @@ namespace IxneTo
                 item.visible = false;
 
                 // Each enabled type filter can only switch an item on, so an item appears if any
-                // matching type filter is set. Codes 210 and 246 each get their own filter and
-                // every other code falls under the "other products" filter.
-                if ((bool)Settings.Default["filterIxneTo"] && item.rorg == 210)
+                // matching type filter is set. The IxneTo+ and switch RORGs each get their own
+                // filter and every other code falls under the "other products" filter.
+                if ((bool)Settings.Default["filterIxneTo"] && item.rorg == EnOcean_app.IXNETO_RORG)
                 {
                     item.visible = true;
                 }
-                if ((bool)Settings.Default["filterSwitch"] && item.rorg == 246)
+                if ((bool)Settings.Default["filterSwitch"] && item.rorg == EnOcean_app.SWITCH_RORG)
                 {
                     item.visible = true;
                 }
-                if ((bool)Settings.Default["filterOtherProducts"] && item.rorg != 246 && item.rorg != 210)
+                if ((bool)Settings.Default["filterOtherProducts"] && item.rorg != EnOcean_app.SWITCH_RORG && item.rorg != EnOcean_app.IXNETO_RORG)
                 {
                     item.visible = true;
                 }
