@@ -21,8 +21,8 @@ namespace IxneTo
             int i;
 
             byte[] dataFrame = new byte[20];
-            uint rorg_id;
-            rorg_id = Util.ConvertHexStringToUint32(Serial_driver.s_current_id);
+            uint sourceId;
+            sourceId = Util.ConvertHexStringToUint32(Serial_driver.s_current_id);
 
             dataFrame[0] = EnOcean_app.IXNETO_RORG;
 
@@ -31,10 +31,10 @@ namespace IxneTo
                 dataFrame[1 + i] = rawFrame[i];
             }
 
-            dataFrame[1 + dataSize] = (byte)(rorg_id >> 24);
-            dataFrame[1 + dataSize + 1] = (byte)(rorg_id >> 16);
-            dataFrame[1 + dataSize + 2] = (byte)(rorg_id >> 8);
-            dataFrame[1 + dataSize + 3] = (byte)(rorg_id & 0xFF);
+            dataFrame[1 + dataSize] = (byte)(sourceId >> 24);
+            dataFrame[1 + dataSize + 1] = (byte)(sourceId >> 16);
+            dataFrame[1 + dataSize + 2] = (byte)(sourceId >> 8);
+            dataFrame[1 + dataSize + 3] = (byte)(sourceId & 0xFF);
      
             // Status byte: this is the last byte counted in the dataSize + 6 length.
             dataFrame[1 + dataSize + 4] = 0x02;

@@ -61,8 +61,8 @@ namespace IxneTo
         {
             if (IxneToMasterInstance.dataGridViewSchedule.Rows.Count < 8)
             {
-                int rowIterator = IxneToMasterInstance.dataGridViewSchedule.Rows.Add();
-                DataGridViewRow row = IxneToMasterInstance.dataGridViewSchedule.Rows[rowIterator];
+                int rowIndex = IxneToMasterInstance.dataGridViewSchedule.Rows.Add();
+                DataGridViewRow row = IxneToMasterInstance.dataGridViewSchedule.Rows[rowIndex];
                 row.Cells[0].Value = "Allumer";
                 row.Cells[0].Style.ForeColor = Color.FromName("Green");
                 row.Cells[8].Value = "00:00";

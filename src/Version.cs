@@ -17,7 +17,7 @@ namespace IxneTo
 		/// </summary>
 		private System.ComponentModel.Container components = null;
 		private System.Windows.Forms.Label lblText;
-		private System.Windows.Forms.LinkLabel lnklblCodingHelp;
+		private System.Windows.Forms.LinkLabel lnklblDownload;
 		private System.Windows.Forms.Button btnClose;
         private RichTextBox textbox_releasenote;
 
@@ -27,7 +27,7 @@ namespace IxneTo
 			// Required for Windows Form Designer support
 			//
 			InitializeComponent();
-			this.lnklblCodingHelp.Text = url;
+			this.lnklblDownload.Text = url;
             textbox_releasenote.Text = releasenote;
 			this.lblText.Text = "Une nouvelle version de " + product_name + " est disponible:";
             // Application.ProductVersion must parse as a System.Version, or this throws. The same
@@ -63,24 +63,24 @@ namespace IxneTo
                 if (fields.Length > 2)
 				{
 					string[] updateVerString = fields[2].Split('.');
-					int[] updateVer = { version.Major, version.Minor, version.Build, version.Revision };
+					int[] currentVer = { version.Major, version.Minor, version.Build, version.Revision };
 
-					for (int i = 0; i < Math.Min(updateVer.Length, updateVerString.Length); i++)
+					for (int i = 0; i < Math.Min(currentVer.Length, updateVerString.Length); i++)
 					{
 						// Any part of the published version that is not a plain integer makes
 						// Convert.ToInt32 throw.
-						int test = Convert.ToInt32(updateVerString[i]);
+						int updatePart = Convert.ToInt32(updateVerString[i]);
 
-						if (updateVer[i] < test)
+						if (currentVer[i] < updatePart)
 						{
 							break;
 						}
-						else if (i == Math.Min(updateVer.Length, updateVerString.Length) - 1 && updateVer[i] >= test)
+						else if (i == Math.Min(currentVer.Length, updateVerString.Length) - 1 && currentVer[i] >= updatePart)
 						{
 							return false;
 						}
 
-						if (updateVer[i] > test)
+						if (currentVer[i] > updatePart)
 						{
 							return false;
 						}
@@ -110,13 +110,13 @@ namespace IxneTo
             instance.Dispose();
 		}
 
-		private void lnklblCodingHelp_LinkClicked(object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e)
+		private void lnklblDownload_LinkClicked(object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e)
 		{
 			Uri link;
 			// Only absolute http or https links are opened. Any other text is ignored, but the
 			// application still exits.
-			if (lnklblCodingHelp.Text.Length > 0
-				&& Uri.TryCreate(lnklblCodingHelp.Text.Trim(), UriKind.Absolute, out link)
+			if (lnklblDownload.Text.Length > 0
+				&& Uri.TryCreate(lnklblDownload.Text.Trim(), UriKind.Absolute, out link)
 				&& (link.Scheme == Uri.UriSchemeHttp || link.Scheme == Uri.UriSchemeHttps))
 			{
 				System.Diagnostics.Process.Start(link.AbsoluteUri);
@@ -140,7 +140,7 @@ namespace IxneTo
 		private void InitializeComponent()
 		{
             this.lblText = new System.Windows.Forms.Label();
-            this.lnklblCodingHelp = new System.Windows.Forms.LinkLabel();
+            this.lnklblDownload = new System.Windows.Forms.LinkLabel();
             this.btnClose = new System.Windows.Forms.Button();
             this.textbox_releasenote = new System.Windows.Forms.RichTextBox();
             this.SuspendLayout();
@@ -155,15 +155,15 @@ namespace IxneTo
             this.lblText.Text = "A newer version is available.";
             this.lblText.Click += new System.EventHandler(this.lblText_Click);
             // 
-            // lnklblCodingHelp
+            // lnklblDownload
             // 
-            this.lnklblCodingHelp.AutoSize = true;
-            this.lnklblCodingHelp.Location = new System.Drawing.Point(12, 32);
-            this.lnklblCodingHelp.Name = "lnklblCodingHelp";
-            this.lnklblCodingHelp.Size = new System.Drawing.Size(0, 13);
-            this.lnklblCodingHelp.TabIndex = 1;
-            this.lnklblCodingHelp.TabStop = true;
-            this.lnklblCodingHelp.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.lnklblCodingHelp_LinkClicked);
+            this.lnklblDownload.AutoSize = true;
+            this.lnklblDownload.Location = new System.Drawing.Point(12, 32);
+            this.lnklblDownload.Name = "lnklblDownload";
+            this.lnklblDownload.Size = new System.Drawing.Size(0, 13);
+            this.lnklblDownload.TabIndex = 1;
+            this.lnklblDownload.TabStop = true;
+            this.lnklblDownload.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.lnklblDownload_LinkClicked);
             // 
             // btnClose
             // 
@@ -195,7 +195,7 @@ namespace IxneTo
             this.ControlBox = false;
             this.Controls.Add(this.textbox_releasenote);
             this.Controls.Add(this.btnClose);
-            this.Controls.Add(this.lnklblCodingHelp);
+            this.Controls.Add(this.lnklblDownload);
             this.Controls.Add(this.lblText);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
             this.Name = "Version";

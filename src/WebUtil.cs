@@ -25,7 +25,7 @@ namespace IxneTo
             byte[] buf = new byte[8192];
 
 
-            string postData = Properties.Settings.Default.serverAddress + "ping.php";
+            string url = Properties.Settings.Default.serverAddress + "ping.php";
 
             // Create the web request
             try
@@ -39,7 +39,7 @@ namespace IxneTo
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 }
 
-                HttpWebRequest request = WebRequest.Create(postData) as HttpWebRequest;
+                HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
 
                 request.Timeout = 5000;
                 request.ReadWriteTimeout = 5000; //its due the read of the request
@@ -101,13 +101,13 @@ namespace IxneTo
             char[] chars = new char[buf.Length];
             System.Text.Decoder utf8 = System.Text.Encoding.UTF8.GetDecoder();
 
-            string postData;
+            string url;
             if (absolutePath)
-                postData = args;
+                url = args;
             else
             {
-                postData = Properties.Settings.Default.serverAddress;
-                postData += args;
+                url = Properties.Settings.Default.serverAddress;
+                url += args;
             }
 
             string responseString = "";
@@ -124,7 +124,7 @@ namespace IxneTo
 
                 }
 
-                HttpWebRequest request = WebRequest.Create(postData) as HttpWebRequest;
+                HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
 
                 request.PreAuthenticate = true;
                 request.AllowWriteStreamBuffering = false;
@@ -185,8 +185,8 @@ namespace IxneTo
             char[] chars = new char[buf.Length];
             System.Text.Decoder utf8 = System.Text.Encoding.UTF8.GetDecoder();
 
-            string postData = Properties.Settings.Default.serverAddress;
-            postData += args;
+            string url = Properties.Settings.Default.serverAddress;
+            url += args;
             string responseString = "";
 
             // Create the web request
@@ -201,7 +201,7 @@ namespace IxneTo
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 }
 
-                HttpWebRequest request = WebRequest.Create(postData) as HttpWebRequest;
+                HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
 
                 request.PreAuthenticate = true;
 
@@ -250,8 +250,8 @@ namespace IxneTo
 
         public static object postWeb(string args, byte[] byteArray, string accessToken)
         {
-            string postData = Properties.Settings.Default.serverAddress;
-            postData += args;
+            string url = Properties.Settings.Default.serverAddress;
+            url += args;
 
             byte[] buf = new byte[8192];
             // UTF-8, decoded across reads, so that a character split by a read stays whole.
@@ -272,7 +272,7 @@ namespace IxneTo
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 }
 
-                HttpWebRequest request = WebRequest.Create(postData) as HttpWebRequest;
+                HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
 
                 request.PreAuthenticate = true;
                 request.Headers.Add("Authorization", "Bearer " + accessToken);
