@@ -183,7 +183,7 @@ namespace IxneTo
                                         product.state = productState;
                                         // A product state of 0xFF marks the device as locked. Any
                                         // other value clears the lock.
-                                        product.locked = (productState == 0xFF) ? true : false;
+                                        product.locked = productState == 0xFF;
                                         product.enabled = true;
 
                                         IxneToMasterInstance.RefreshIxneToItems();
@@ -231,7 +231,6 @@ namespace IxneTo
                                         break;
                                     }
                                     var serialNumber = Util.SwapBytes32(System.BitConverter.ToUInt32(data, 12));
-                                    var selectedItem = IxneToMasterInstance.listBoxIxneToItems.SelectedItem;
                                     var selectedProduct = IxneToMasterInstance.IxneToItems.FirstOrDefault(x => x.id == sourceId.ToString("X8"));
                                     if(selectedProduct != null)
                                     {
@@ -278,23 +277,19 @@ namespace IxneTo
                                     IxneToMasterInstance.setDelayMode(activationMode);
 
                                     ushort delay = Util.SwapBytes16(System.BitConverter.ToUInt16(data, 1));
-                                    var repeaterParamsDelay = delay.ToString();
-                                    IxneToMasterInstance.showDelay(repeaterParamsDelay);
+                                    IxneToMasterInstance.showDelay(delay.ToString());
 
                                     var repetition = data[3].ToString();
                                     IxneToMasterInstance.setRepetition(repetition);
                                     
                                     ushort aliveDelay = Util.SwapBytes16(System.BitConverter.ToUInt16(data, 4));
-                                    var repeaterParamsAliveDelay = aliveDelay.ToString();
-                                    IxneToMasterInstance.showAliveDelay(repeaterParamsAliveDelay);
+                                    IxneToMasterInstance.showAliveDelay(aliveDelay.ToString());
 
                                     ushort initDelay = Util.SwapBytes16(System.BitConverter.ToUInt16(data, 6));
-                                    var repeaterParamsInitDelay = initDelay.ToString();
-                                    IxneToMasterInstance.showInitDelay(repeaterParamsInitDelay);
+                                    IxneToMasterInstance.showInitDelay(initDelay.ToString());
 
                                     ushort quotaVal = Util.SwapBytes16(System.BitConverter.ToUInt16(data, 8));
-                                    var repeaterParamsQuota = quotaVal.ToString();
-                                    IxneToMasterInstance.showQuota(repeaterParamsQuota);
+                                    IxneToMasterInstance.showQuota(quotaVal.ToString());
 
                                     // The state is saved only after every field has been pushed to
                                     // the UI, so the saved state holds the complete set.
@@ -335,11 +330,11 @@ namespace IxneTo
                                     // offset from 2000, so 24 prints as 2024.
                                     var eventLogString = "\tF" + data[0] + ";"
                                                         + data[1] + "\tM"
-                                                        + Util.SwapBytes32((uint)System.BitConverter.ToInt32(data, 2)) + "\tU"
+                                                        + Util.SwapBytes32(System.BitConverter.ToUInt32(data, 2)) + "\tU"
                                                         + data[13].ToString("D2") + "/" + data[14].ToString("D2") + "/" + (data[15] + 2000) + "\tW"
                                                         + data[12].ToString("D2") + ":" + data[11].ToString("D2") + ":" + data[10].ToString("D2") + "\tV"
-                                                        + Util.SwapBytes16((ushort)System.BitConverter.ToInt16(data, 6)) + ";"
-                                                        + Util.SwapBytes16((ushort)System.BitConverter.ToInt16(data, 8));
+                                                        + Util.SwapBytes16(System.BitConverter.ToUInt16(data, 6)) + ";"
+                                                        + Util.SwapBytes16(System.BitConverter.ToUInt16(data, 8));
 
                                     // Event names are replaced before the line is written, so the
                                     // screen and the file show the same text.

@@ -255,7 +255,7 @@ namespace IxneTo {
             // Only the low byte is sent; an optional length above 255 is truncated, though the
             // loop below still copies all of it.
             send_and_compute_crc((byte)(uc_optional_length));
-            send_and_compute_crc((byte)((int)packet_type));
+            send_and_compute_crc((byte)packet_type);
             frame_put(sendCrc);
             // The data checksum restarts here and covers data and optional data together, not the
             // header.
@@ -294,7 +294,7 @@ namespace IxneTo {
                         crc = 0;
                         // Two length bytes follow, high byte first; the counter sets the shift
                         // (first byte << 8, second << 0).
-                        uc_rcv_command_char_count = ((int)EnOcean_driver.RCV_COMMAND_HEADER_SIZE);
+                        uc_rcv_command_char_count = RCV_COMMAND_HEADER_SIZE;
                         rcvCommandFrame.UnDataLength = 0;
                         rcv_command_step = RcvCommandStep.ENOCEAN_COMMAND_STEP_DATA_LENGTH;
                         // The start time is stored, but no timeout check is done in this method.

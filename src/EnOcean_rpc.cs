@@ -287,8 +287,8 @@ namespace IxneTo
             optionalDataFrame[5] = (byte)(optionalData.uiSourceId >> 16);
             optionalDataFrame[4] = (byte)(optionalData.uiSourceId >> 24);
 
-            optionalDataFrame[8] = (byte)(optionalData.ucRssi);
-            optionalDataFrame[9] = (byte)(optionalData.ucSendWithDelay);
+            optionalDataFrame[8] = optionalData.ucRssi;
+            optionalDataFrame[9] = optionalData.ucSendWithDelay;
 
             // Data length 4 + dataSize: DELAY sends 6 bytes. The optional data is always 10 bytes.
             EnOcean_driver.send_command(dataFrame, optionalDataFrame, EnOceanPacketType.ENOCEAN_PACKET_TYPE_REMOTE_MAN_COMMAND,

@@ -137,7 +137,7 @@ namespace IxneTo
                     }
                 }
                 //time
-                value |= (ushort)(ushort.Parse(IxneToMasterInstance.dataGridViewSchedule.Rows[k].Cells[8].Value.ToString().Substring(0, 2)));
+                value |= ushort.Parse(IxneToMasterInstance.dataGridViewSchedule.Rows[k].Cells[8].Value.ToString().Substring(0, 2));
 
                 //add to schedule
                 newScheduleString += value.ToString("X").PadLeft(4, '0');

@@ -54,10 +54,10 @@ namespace IxneTo
 		public static bool checkversion()
 		{
 			System.Version version = new System.Version(Application.ProductVersion);
-            string[] lines = WebUtil.getWeb("software/?csv=1&product=" + Application.ProductName.ToString(),false).ToString().Split('\n');
+            string[] lines = WebUtil.getWeb("software/?csv=1&product=" + Application.ProductName,false).Split('\n');
 			if (lines.Length>0)
 			{
-                string[] fields = lines[0].ToString().Split(',');
+                string[] fields = lines[0].Split(',');
                 // Only the first line is used, with its fields read as link, product name and
                 // version. A line with fewer than three fields means no update is offered.
                 if (fields.Length > 2)
@@ -91,7 +91,7 @@ namespace IxneTo
                     fields[2] = fields[2].Trim();
                     fields[1] = fields[1].Trim();
 
-                    string releasenote = WebUtil.getWeb("software/releasenote.php?ver='" + fields[2] + "'&product='" + fields[1] + "'",false).ToString();
+                    string releasenote = WebUtil.getWeb("software/releasenote.php?ver='" + fields[2] + "'&product='" + fields[1] + "'",false);
                     instance = new Version(fields[0], fields[1], releasenote);
 					// The form is shown modally, so this method returns true only after the dialog
 					// has been closed.

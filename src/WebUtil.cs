@@ -22,9 +22,6 @@ namespace IxneTo
 
         public static bool check_connection() 
         {
-            byte[] buf = new byte[8192];
-
-
             string url = Properties.Settings.Default.serverAddress + "ping.php";
 
             // Create the web request
@@ -130,7 +127,6 @@ namespace IxneTo
                 request.AllowWriteStreamBuffering = false;
 
                 Stream stream = request.GetResponse().GetResponseStream();
-                string tempString = null;
                 int count = 0;
 
                 do
@@ -141,8 +137,7 @@ namespace IxneTo
                     // string was reached. If so, count is zero.
                     if (count != 0)
                     {
-                        tempString = new string(chars, 0, utf8.GetChars(buf, 0, count, chars, 0));
-                        responseString = responseString + tempString;
+                        responseString += new string(chars, 0, utf8.GetChars(buf, 0, count, chars, 0));
                     }
                 }
                 while (count > 0);
@@ -171,7 +166,7 @@ namespace IxneTo
                     }
                     catch
                     {
-                        return responseString.ToString();
+                        return responseString;
                     }
                 }
 
@@ -206,7 +201,6 @@ namespace IxneTo
                 request.PreAuthenticate = true;
 
                 Stream stream = request.GetResponse().GetResponseStream();
-                string tempString = null;
                 int count = 0;
 
                 do
@@ -217,8 +211,7 @@ namespace IxneTo
                     // string was reached. If so, count is zero.
                     if (count != 0)
                     {
-                        tempString = new string(chars, 0, utf8.GetChars(buf, 0, count, chars, 0));
-                        responseString = responseString + tempString;
+                        responseString += new string(chars, 0, utf8.GetChars(buf, 0, count, chars, 0));
                     }
                 }
                 while (count > 0);
@@ -242,7 +235,7 @@ namespace IxneTo
                     }
                     catch
                     {
-                        return responseString.ToString();
+                        return responseString;
                     }
                 }
             }
@@ -288,8 +281,7 @@ namespace IxneTo
                 // Response
                 using (Stream stream = request.GetResponse().GetResponseStream())
                 {
-                    string tempString = null;
-                    int count = 0;
+                        int count = 0;
 
                     do
                     {
@@ -299,8 +291,7 @@ namespace IxneTo
                         // string was reached. If so, count is zero.
                         if (count != 0)
                         {
-                            tempString = new string(chars, 0, utf8.GetChars(buf, 0, count, chars, 0));
-                            responseString = responseString + tempString;
+                            responseString += new string(chars, 0, utf8.GetChars(buf, 0, count, chars, 0));
                         }
                     }
                     while (count > 0);
@@ -324,7 +315,7 @@ namespace IxneTo
                     }
                     catch
                     {
-                        return responseString.ToString();
+                        return responseString;
                     }
                 }
             }
