@@ -231,12 +231,12 @@ namespace IxneTo
                                         break;
                                     }
                                     var serialNumber = Util.SwapBytes32(System.BitConverter.ToUInt32(data, 12));
-                                    var selectedProduct = IxneToMasterInstance.IxneToItems.FirstOrDefault(x => x.id == sourceId.ToString("X8"));
-                                    if(selectedProduct != null)
+                                    var answeringProduct = IxneToMasterInstance.IxneToItems.FirstOrDefault(x => x.id == sourceId.ToString("X8"));
+                                    if(answeringProduct != null)
                                     {
-                                        selectedProduct.serialNumber = serialNumber;
-                                        selectedProduct.lastReceived = System.DateTime.Now;
-                                        selectedProduct.rssi = rssi;
+                                        answeringProduct.serialNumber = serialNumber;
+                                        answeringProduct.lastReceived = System.DateTime.Now;
+                                        answeringProduct.rssi = rssi;
 
                                         IxneToMasterInstance.RefreshIxneToItems();
                                     }
@@ -355,8 +355,8 @@ namespace IxneTo
                                     var discoveredRorg = data[0];
                                     var discoveredItem = new IxneToItem(rssi, sourceId.ToString("X8"), "", 0, discoveredRorg, -1, -1);
 
-                                    var desiredProduct = IxneToMasterInstance.IxneToItems.FirstOrDefault(x => x.id == discoveredItem.id);
-                                    if (desiredProduct == null)
+                                    var knownProduct = IxneToMasterInstance.IxneToItems.FirstOrDefault(x => x.id == discoveredItem.id);
+                                    if (knownProduct == null)
                                     {
                                         if (IxneToMasterInstance.allowDiscover == true)
                                         {
@@ -375,13 +375,13 @@ namespace IxneTo
                                     }
                                     else
                                     {
-                                        desiredProduct.rssi = rssi;
-                                        desiredProduct.lastReceived = System.DateTime.Now;
+                                        knownProduct.rssi = rssi;
+                                        knownProduct.lastReceived = System.DateTime.Now;
                                         // A known device that answers discovery is re-enabled. Its
                                         // description and state are left unchanged.
-                                        if(!desiredProduct.enabled)
+                                        if(!knownProduct.enabled)
                                         {
-                                            desiredProduct.enabled = true;
+                                            knownProduct.enabled = true;
                                         }
                                     }
 

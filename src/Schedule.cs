@@ -113,14 +113,14 @@ namespace IxneTo
                     // Day columns 1..7 map to bits 0x4000 down to 0x0100: 0x8000 >> 1 = 0x4000 for
                     // column 1, 0x8000 >> 7 = 0x0100 for column 7. Bit 0x8000 is kept for the
                     // enable column.
-                    ushort b = 0x8000;
-                    b >>= i;
+                    ushort dayBit = 0x8000;
+                    dayBit >>= i;
                     // A cell counts as ticked when its image is wider than one pixel; blank is
                     // read as width 1. Any other image in the cell, gray ones included, sets the
                     // bit.
                     if (((System.Drawing.Bitmap)IxneToMasterInstance.dataGridViewSchedule.Rows[k].Cells[i].Value).Width != 1)
                     {
-                        value |= b;
+                        value |= dayBit;
                     }
                 }
                 //enable
