@@ -281,7 +281,7 @@ namespace IxneTo
                 // Response
                 using (Stream stream = request.GetResponse().GetResponseStream())
                 {
-                        int count = 0;
+                    int count = 0;
 
                     do
                     {
